@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 
 [BepInPlugin("mitaro.customboombox.multiplayer", "Boombox Multiplayer", "1.3.0")]
-[BepInDependency("mitaro.customboombox", BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency("example.customboombox", BepInDependency.DependencyFlags.HardDependency)]
 public class BoomboxMultiplayer : BaseUnityPlugin
 {
     private const BindingFlags Flags =
