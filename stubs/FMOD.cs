@@ -138,11 +138,9 @@ namespace FMOD
 
         public void SetPaused(bool value)
         {
-            PositionMs = PositionMs;
+            uint now = PositionMs;
             paused = value;
-
-            if (!paused)
-                clock.Start();
+            PositionMs = now;
         }
     }
 

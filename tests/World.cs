@@ -22,8 +22,20 @@ public sealed class World : IDisposable
 
     public readonly GameObject player;
 
-    public World()
+    /// <summary>
+    /// The Music folder beside the plug-ins holds just the given files of tests/data.
+    /// </summary>
+    public World(params string[] songs)
     {
+        string music = Path.Combine(AppContext.BaseDirectory, "Music");
+        Directory.CreateDirectory(music);
+
+        foreach (string file in Directory.GetFiles(music))
+            File.Delete(file);
+
+        foreach (string song in songs)
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", song), Path.Combine(music, song));
+
         Console.SetOut(log);
         Chainloader.Start(AppContext.BaseDirectory);
         player = PlayerInventory.CreatePlayer("Player", true);
