@@ -182,6 +182,7 @@ namespace Mirror
         private static readonly List<NetworkConnectionToClient> connections = new List<NetworkConnectionToClient>();
         private static readonly Dictionary<int, Action<NetworkConnectionToClient, NetworkReader>> handlers = new Dictionary<int, Action<NetworkConnectionToClient, NetworkReader>>();
         private static Func<GameObject> createPlayer;
+        private static TcpListener listener;
         private static uint nextNetId;
 
         public static bool active { get; private set; }
@@ -193,19 +194,26 @@ namespace Mirror
         /// </summary>
         public static int StartHost(int port, GameObject localPlayer, Func<GameObject> createPlayer)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
+            TcpListener server = listener = new TcpListener(IPAddress.Loopback, port);
+            server.Start();
             NetworkServer.createPlayer = createPlayer;
             new Thread(() =>
             {
-                while (true)
-                    accepted.Enqueue(listener.AcceptTcpClient());
+                try
+                {
+                    while (true)
+                        accepted.Enqueue(server.AcceptTcpClient());
+                }
+                catch (SocketException)
+                {
+                    // Shutdown stopped the listener.
+                }
             }) { IsBackground = true }.Start();
 
             active = true;
             Engine.earlyUpdate += Pump;
             NetworkClient.SetLocalPlayer(Spawn(localPlayer));
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
+            return ((IPEndPoint)server.LocalEndpoint).Port;
         }
 
         private static NetworkIdentity Spawn(GameObject player)
@@ -232,6 +240,9 @@ namespace Mirror
             {
                 NetworkConnectionToClient connection = (NetworkConnectionToClient)frame.connection;
 
+                if (!connections.Contains(connection))
+                    continue;
+
                 if (frame.payload == null)
                 {
                     connections.Remove(connection);
@@ -249,6 +260,19 @@ namespace Mirror
             where T : struct, NetworkMessage
         {
             handlers[NetworkConnection.MessageId<T>()] = (connection, reader) => handler(connection, Reader<T>.read(reader));
+        }
+
+        public static void Shutdown()
+        {
+            listener?.Stop();
+            connections.ForEach(connection => connection.Close());
+            connections.Clear();
+            spawned.Clear();
+            handlers.Clear();
+            nextNetId = 0;
+            active = false;
+            Engine.earlyUpdate -= Pump;
+            NetworkClient.Shutdown();
         }
 
         public static void SendToAll<T>(T message) where T : struct, NetworkMessage
@@ -290,6 +314,9 @@ namespace Mirror
         {
             while (inbox.TryDequeue(out (NetworkConnection connection, int type, byte[] payload) frame))
             {
+                if (frame.connection != connection)
+                    continue;
+
                 if (frame.payload == null)
                 {
                     active = false;
@@ -320,9 +347,14 @@ namespace Mirror
             connection?.Send(message);
         }
 
-        /// <summary>
-        /// Stand-in only: leaves the host.
-        /// </summary>
-        public static void Disconnect() => connection?.Close();
+        public static void Shutdown()
+        {
+            connection?.Close();
+            connection = null;
+            localPlayer = null;
+            handlers.Clear();
+            active = false;
+            Engine.earlyUpdate -= Pump;
+        }
     }
 }

@@ -95,6 +95,8 @@ public sealed class World : IDisposable
 
     public void Dispose()
     {
+        Mirror.NetworkServer.Shutdown();
+        Mirror.NetworkClient.Shutdown();
         Object.Destroy(Chainloader.ManagerObject);
         Object.Destroy(player);
         SceneManager.LoadScene("Empty");
