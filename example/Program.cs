@@ -71,8 +71,8 @@ while (true)
                 SceneManager.LoadScene(words[1]);
                 break;
             case "host":
-                NetworkServer.StartHost(int.Parse(words[1]), player, () => PlayerInventory.CreatePlayer("Remote Player", false));
-                Console.WriteLine("Hosting on port " + words[1]);
+                int port = NetworkServer.StartHost(int.Parse(words[1]), player, () => PlayerInventory.CreatePlayer("Remote Player", false));
+                Console.WriteLine("Hosting on port " + port);
                 break;
             case "join":
                 int colon = words[1].LastIndexOf(':');

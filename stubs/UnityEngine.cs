@@ -835,7 +835,13 @@ namespace UnityEngine
             }
 
             if (method != null)
-                Run(() => method.Invoke(target, null) == null);
+            {
+                Run(() =>
+                {
+                    method.Invoke(target, null);
+                    return true;
+                });
+            }
         }
 
         /// <summary>
