@@ -685,8 +685,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public enum QueryTriggerInteraction
@@ -735,7 +733,7 @@ namespace UnityEngine
                 if (near <= far)
                 {
                     best = near;
-                    hitInfo = new RaycastHit { collider = box, point = origin + direction * near, distance = near };
+                    hitInfo = new RaycastHit { collider = box };
                 }
             }
 
@@ -921,8 +919,6 @@ namespace UnityEngine.SceneManagement
         private static Scene active = new Scene { name = "Main" };
 
         public static event Action<Scene, Scene> activeSceneChanged;
-
-        public static Scene GetActiveScene() => active;
 
         /// <summary>
         /// Destroys every root object not kept with DontDestroyOnLoad, then makes the new scene
