@@ -98,6 +98,9 @@ namespace FMOD
         public static T Get<T>(IntPtr handle) where T : class => objects.TryGetValue(handle, out object o) ? o as T : null;
 
         public static void Remove(IntPtr handle) => objects.Remove(handle);
+
+        public static IntPtr[] EndedChannels() =>
+            objects.Where(o => o.Value is ChannelData c && c.PositionMs >= c.sound.LengthMs).Select(o => o.Key).ToArray();
     }
 
     internal class SoundData
@@ -206,6 +209,18 @@ namespace FMOD
             ChannelData playing = new ChannelData { sound = data, paused = paused };
             playing.PositionMs = 0;
             channel.handle = Handles.Add(playing);
+            return RESULT.OK;
+        }
+
+        /// <summary>
+        /// Frees every channel whose sound has played to its end, so that its handle answers
+        /// ERR_INVALID_HANDLE from then on. The game calls it once a frame.
+        /// </summary>
+        public RESULT update()
+        {
+            foreach (IntPtr ended in Handles.EndedChannels())
+                new Channel { handle = ended }.stop();
+
             return RESULT.OK;
         }
 
@@ -488,5 +503,10 @@ namespace FMODUnity
     public static class RuntimeManager
     {
         public static FMOD.System CoreSystem { get; } = new FMOD.System { handle = new IntPtr(-1) };
+
+        /// <summary>
+        /// FMOD is updated once a frame, before the scripts' Update.
+        /// </summary>
+        static RuntimeManager() => UnityEngine.Engine.earlyUpdate += () => CoreSystem.update();
     }
 }
