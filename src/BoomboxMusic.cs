@@ -51,6 +51,13 @@ public class BoomboxMusic : BaseUnityPlugin
     /// </summary>
     private bool changingScene = false;
     private Coroutine sceneCoroutine;
+    /// <summary>
+    /// What RestoreAfterSceneChange saved before it stopped the music. Fields, so a restore that a
+    /// second scene change restarts still has them.
+    /// </summary>
+    private bool resumeMusic = false;
+    private bool resumePaused = false;
+    private uint savedPositionMs = 0;
     private string musicFolder;
 
     private void Awake()
@@ -105,8 +112,8 @@ public class BoomboxMusic : BaseUnityPlugin
             }
         }
 
-        // The position update runs before the end check, so a channel found invalid there is
-        // already cleared when the end check runs.
+        // The position update runs before the end check. It clears an invalid channel only while
+        // paused, so the end check still sees a song that has ended.
         if (!changingScene)
         {
             UpdateSoundPosition();
@@ -383,9 +390,10 @@ public class BoomboxMusic : BaseUnityPlugin
 
         if (result != RESULT.OK)
         {
-            // Only an invalid handle stops playback. Other errors are ignored, and the next frame
-            // tries again.
-            if (result == RESULT.ERR_INVALID_HANDLE)
+            // Only an invalid handle on paused music stops playback. A playing channel's handle
+            // turns invalid when FMOD frees it at the song's end, which CheckSongEnd handles next.
+            // Other errors are ignored, and the next frame tries again.
+            if (result == RESULT.ERR_INVALID_HANDLE && isPaused)
             {
                 Logger.LogWarning("FMOD-канал стал недействительным.");
                 StopMusic();
@@ -410,7 +418,8 @@ public class BoomboxMusic : BaseUnityPlugin
 
         RESULT result = channel.isPlaying(out playing);
 
-        if (result != RESULT.OK)
+        // FMOD frees a channel whose song has ended, so an invalid handle counts as that end.
+        if (result != RESULT.OK && result != RESULT.ERR_INVALID_HANDLE)
         {
             Logger.LogWarning(
                 "FMOD-канал недоступен: " + result
@@ -420,7 +429,7 @@ public class BoomboxMusic : BaseUnityPlugin
             return;
         }
 
-        if (!playing)
+        if (result == RESULT.ERR_INVALID_HANDLE || !playing)
         {
             Logger.LogInfo("Песня закончилась.");
             NextSong();
@@ -501,11 +510,15 @@ public class BoomboxMusic : BaseUnityPlugin
 
     private IEnumerator RestoreAfterSceneChange()
     {
-        changingScene = true;
+        // A restarted restore keeps what the stopped one saved, since that one's StopMusic ran.
+        if (!changingScene)
+        {
+            resumeMusic = false;
+            resumePaused = false;
+            savedPositionMs = 0;
+        }
 
-        bool resumeMusic = false;
-        bool resumePaused = false;
-        uint savedPositionMs = 0;
+        changingScene = true;
 
         // Records state before StopMusic clears it. Paused music also counts for resuming, so it
         // comes back paused at the same place.

@@ -21,6 +21,12 @@ public class CustomBoombox : BaseUnityPlugin
 
     private Rigidbody boomboxRb;
     private Collider[] boomboxColliders;
+    /// <summary>
+    /// The URP Lit copies made for the active boombox. No GameObject owns them, so SpawnBoombox
+    /// destroys them together with the boombox.
+    /// </summary>
+    private readonly System.Collections.Generic.List<Material> litMaterials =
+        new System.Collections.Generic.List<Material>();
 
     private bool isHolding = false;
     private float pickupDistance = 3f;
@@ -147,6 +153,11 @@ public class CustomBoombox : BaseUnityPlugin
         {
             Destroy(activeBoombox);
         }
+        foreach (Material material in litMaterials)
+        {
+            Destroy(material);
+        }
+        litMaterials.Clear();
         isHolding = false;
         boomboxRb = null;
         boomboxColliders = null;
@@ -544,6 +555,7 @@ public class CustomBoombox : BaseUnityPlugin
                         oldMaterial,
                         newMaterial
                     );
+                    litMaterials.Add(newMaterial);
                 }
 
                 materials[i] = newMaterial;
