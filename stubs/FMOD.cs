@@ -1,6 +1,7 @@
 // Stand-in for FMOD's core API and FMOD for Unity (FMOD, FMODUnity), which no registry serves: an
 // audio engine without a sound device. It decodes MP3 with NLayer, keeps each channel's position on
-// a real clock and computes the FFT spectrum from the decoded samples at that position.
+// a real clock, frees a channel once its sound has ended (FMOD's update, run once a frame) and
+// computes the FFT spectrum from the decoded samples at that position.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
