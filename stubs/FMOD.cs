@@ -101,7 +101,7 @@ namespace FMOD
         public static void Remove(IntPtr handle) => objects.Remove(handle);
 
         public static IntPtr[] EndedChannels() =>
-            objects.Where(o => o.Value is ChannelData c && c.PositionMs >= c.sound.LengthMs).Select(o => o.Key).ToArray();
+            objects.Where(o => o.Value is ChannelData c && c.Ended).Select(o => o.Key).ToArray();
     }
 
     internal class SoundData
@@ -139,6 +139,8 @@ namespace FMOD
                     clock.Start();
             }
         }
+
+        public bool Ended => PositionMs >= sound.LengthMs;
 
         public void SetPaused(bool value)
         {
@@ -290,7 +292,7 @@ namespace FMOD
         public RESULT isPlaying(out bool isplaying)
         {
             bool playing = false;
-            RESULT result = With(c => playing = c.PositionMs < c.sound.LengthMs);
+            RESULT result = With(c => playing = !c.Ended);
             isplaying = playing;
             return result;
         }
