@@ -463,8 +463,8 @@ public class BoomboxEffects : BaseUnityPlugin
     {
         // Красный слой
         Color red = isLeft
-            ? new Color(1f, 0.35f, 0.85f, WaveLifetime)
-            : new Color(0.70f, 0.35f, 1f, WaveLifetime);
+            ? new Color(1f, 0.35f, 0.85f, 0.85f)
+            : new Color(0.70f, 0.35f, 1f, 0.85f);
 
         CreateWave(
             position,
@@ -480,13 +480,13 @@ public class BoomboxEffects : BaseUnityPlugin
         // Синий слой
         CreateWave(
             position,
-            new Color(0.22f, 0.12f, 0.75f, WaveLifetime),
+            new Color(0.22f, 0.12f, 0.75f, 0.85f),
             strength,
             1.22f,
             1.15f,
             0.85f,
             1.12f,
-            -0.16f
+            -LayerOffset
         );
 
         // Контур
