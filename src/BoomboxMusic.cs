@@ -149,8 +149,7 @@ public class BoomboxMusic : BaseUnityPlugin
         if (boomboxPlugin == null || boomboxField == null)
             return null;
 
-        object value = boomboxField.GetValue(boomboxPlugin);
-        return value as GameObject;
+        return boomboxField.GetValue(boomboxPlugin) as GameObject;
     }
 
     /// <summary>
