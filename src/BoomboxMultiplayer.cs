@@ -73,16 +73,16 @@ public class BoomboxMultiplayer : BaseUnityPlugin
         return s;
     }
 
-    private static void WriteRequest(NetworkWriter w, Request s)
+    private static void WriteRequest(NetworkWriter w, Request req)
     {
-        w.WriteByte(s.action); w.WriteUInt(s.playerNetId);
+        w.WriteByte(req.action); w.WriteUInt(req.playerNetId);
     }
 
     private static Request ReadRequest(NetworkReader r)
     {
-        Request s = new Request();
-        s.action = r.ReadByte(); s.playerNetId = r.ReadUInt();
-        return s;
+        Request req = new Request();
+        req.action = r.ReadByte(); req.playerNetId = r.ReadUInt();
+        return req;
     }
 
     private void Awake()
