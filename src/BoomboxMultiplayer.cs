@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using BepInEx;
-using FMODUnity;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;

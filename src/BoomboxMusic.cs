@@ -9,8 +9,6 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
-using Debug = UnityEngine.Debug;
-using Object = UnityEngine.Object;
 
 /// <summary>
 /// Plays MP3s from the Music folder as 3D FMOD sound placed at the boombox that CustomBoombox

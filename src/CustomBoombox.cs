@@ -5,8 +5,6 @@ using System.IO;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Object = UnityEngine.Object;
-using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Spawns a single boombox from the customboombox AssetBundle beside the plugin and handles picking
