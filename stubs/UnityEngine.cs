@@ -149,10 +149,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
     }
 
-    public static class Debug
-    {
-    }
-
     public class Object
     {
         internal bool destroyed;
