@@ -769,7 +769,7 @@ namespace UnityEngine
         private static float lastFrame = Time.realtimeSinceStartup;
 
         /// <summary>
-        /// Runs before Update each frame, where networking reads its messages.
+        /// Runs before Update each frame, where networking reads its messages and FMOD updates.
         /// </summary>
         public static event Action earlyUpdate;
 
